@@ -1,6 +1,6 @@
 using BxServiceBroker.Admin.Data;
 using BxServiceBrokerWebAPIBase;
-using Microsoft.Practices.Unity;
+using Unity;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -286,7 +286,7 @@ namespace BxServiceBroker
 
         public IList<BxServiceBroker.Admin.Data.RequestLogEntry> GetLogsReverseOrder(int limit)
         {
-            List<RequestLogEntry> l = myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().ToList();
+            List<RequestLogEntry> l = myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().Take(limit).ToList();
             return l;
         }
 
