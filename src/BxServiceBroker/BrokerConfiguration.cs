@@ -9,7 +9,11 @@ namespace BxServiceBroker
     /// </summary>
     public class BrokerConfiguration
     {
-        protected static readonly string FILENAME = Path.Combine(BxServiceLib.Base.Util.GetCommonApplicationDataPath(@"BX\BX Service Broker", true), "BrokerConfiguration.xml");
+        /// <summary>
+        /// The broker's data folder, which also holds the installed modules.
+        /// </summary>
+        public static readonly string DATAFOLDER = BxServiceLib.Base.Util.GetCommonApplicationDataPath(@"BX\BX Service Broker", true);
+        protected static readonly string FILENAME = Path.Combine(DATAFOLDER, "BrokerConfiguration.xml");
 
         public static BrokerConfiguration Me { get; } = Load();
 

@@ -24,7 +24,7 @@ namespace BxServiceBroker.Broker
                 {
                     info = JsonConvert.DeserializeObject<ModulePackageInfo>(reader.ReadToEnd());
                 }
-                string moduledir = Path.Combine(BxServiceLib.Base.Util.GetCommonApplicationDataPath(@"BX\BX Service Broker", true), "Modules", info.ModuleName.Split('.')[0]);
+                string moduledir = Path.Combine(BrokerConfiguration.DATAFOLDER, "Modules", info.ModuleName.Split('.')[0]);
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     if (entry.Name == "" || entry.FullName == PACKAGEINFOFILE) continue;
