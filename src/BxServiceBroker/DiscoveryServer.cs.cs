@@ -107,12 +107,12 @@ namespace BxServiceBroker
             {
                 IPEndPoint endPoint = s.EndPoint;
                 Byte[] receiveBytes = client.EndReceive(ar, ref endPoint);
+                client.BeginReceive(new AsyncCallback(ReceiveCallback), s);
                 
                 DiscoveryCommon.ServiceClientInfo cinfo = null;
                 cinfo = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(receiveBytes);
                 Debug.WriteLine("Discovery ping from: {0}:{1}", cinfo.IPAddress, cinfo.Port);
                 SendServerPingBack(cinfo);
-                client.BeginReceive(new AsyncCallback(ReceiveCallback), s);
             }
             catch (Exception)
             {

@@ -17,6 +17,7 @@ namespace BxServiceBroker.Tests
                 {
                     client.Client.ReceiveTimeout = 5000;
                     byte[] ping = DiscoveryCommon.SerializeObject(new DiscoveryCommon.ServiceClientInfo { IPAddress = IPAddress.Loopback.ToString(), Port = ((IPEndPoint)client.Client.LocalEndPoint).Port });
+                    client.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, DiscoveryCommon.ServerUDPPorts[0]));
                     client.Send(ping, ping.Length, new IPEndPoint(IPAddress.Loopback, DiscoveryCommon.ServerUDPPorts[0]));
                     IPEndPoint from = null;
                     DiscoveryCommon.ServiceInfo info = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceInfo>(client.Receive(ref from));

@@ -92,23 +92,28 @@ namespace BxServiceBroker.Tests
             Assert.Equal("in", manager.GetLog(newest.ID).Input);
         }
 
-        [Fact]
-        public void InstalledModuleIsFoundAtStartUntilRemoved()
+        private static byte[] Package(string moduleName, string entryName)
         {
             MemoryStream package = new MemoryStream();
             using (ZipArchive zip = new ZipArchive(package, ZipArchiveMode.Create))
             {
                 using (StreamWriter writer = new StreamWriter(zip.CreateEntry("package.json").Open()))
                 {
-                    writer.Write("{\"ModuleName\":\"TestPkg.Module\"}");
+                    writer.Write(String.Format("{{\"ModuleName\":\"{0}\"}}", moduleName));
                 }
-                using (StreamWriter writer = new StreamWriter(zip.CreateEntry("TestPkg.Module.dll").Open()))
+                using (StreamWriter writer = new StreamWriter(zip.CreateEntry(entryName).Open()))
                 {
                     writer.Write("not an assembly");
                 }
             }
+            return package.ToArray();
+        }
+
+        [Fact]
+        public void InstalledModuleIsFoundAtStartUntilRemoved()
+        {
             ModuleManager manager = NewModuleManager(new UnityContainer());
-            ModuleInfo module = new ModuleInfo { InstallerPackageData = package.ToArray() };
+            ModuleInfo module = new ModuleInfo { InstallerPackageData = Package("TestPkg.Module", "TestPkg.Module.dll") };
             manager.InstallModule(module);
             Assert.Equal("TestPkg.Module", module.ModuleName);
             Assert.Equal("RESTARTNEEDED", manager.GetStatusInfo().Modules.Single().RunStatus);
@@ -117,6 +122,17 @@ namespace BxServiceBroker.Tests
             restarted.Initialize(new UnityContainer(), myConfiguration, myConfiguration.ServiceConfig.Services[0]);
             Assert.StartsWith("Module load error. Module=TestPkg.Module", restarted.GetStatusInfo().Modules.Single().RunStatus);
             restarted.RemoveModule("TestPkg.Module");
+            Assert.Empty(BrokerConfiguration.Me.ModuleList);
+        }
+
+        [Theory]
+        [InlineData("TestPkg.Module", "../Escaped.dll", "Modules/Escaped.dll")]
+        [InlineData("/tmp/Escaped", "Escaped.dll", "/tmp/Escaped/Escaped.dll")]
+        public void PackageIsNotWrittenOutsideItsModuleFolder(string moduleName, string entryName, string written)
+        {
+            ModuleManager manager = NewModuleManager(new UnityContainer());
+            Assert.Throws<InvalidDataException>(() => manager.InstallModule(new ModuleInfo { InstallerPackageData = Package(moduleName, entryName) }));
+            Assert.False(File.Exists(Path.Combine(BrokerConfiguration.DATAFOLDER, written)));
             Assert.Empty(BrokerConfiguration.Me.ModuleList);
         }
     }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using System;
 using System.IO;
 using System.IO.Compression;
 
@@ -24,11 +25,14 @@ namespace BxServiceBroker.Broker
                 {
                     info = JsonConvert.DeserializeObject<ModulePackageInfo>(reader.ReadToEnd());
                 }
-                string moduledir = Path.Combine(BrokerConfiguration.DATAFOLDER, "Modules", info.ModuleName.Split('.')[0]);
+                string modulesdir = Path.GetFullPath(Path.Combine(BrokerConfiguration.DATAFOLDER, "Modules"));
+                string moduledir = Path.GetFullPath(Path.Combine(modulesdir, info.ModuleName.Split('.')[0]));
+                if (Path.GetDirectoryName(moduledir) != modulesdir) throw new InvalidDataException(String.Format("Invalid module name: {0}", info.ModuleName));
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     if (entry.Name == "" || entry.FullName == PACKAGEINFOFILE) continue;
-                    string target = Path.Combine(moduledir, entry.FullName);
+                    string target = Path.GetFullPath(Path.Combine(moduledir, entry.FullName));
+                    if (!target.StartsWith(moduledir + Path.DirectorySeparatorChar)) throw new InvalidDataException(String.Format("Invalid entry path: {0}", entry.FullName));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     using (Stream source = entry.Open(), file = File.Create(target))
                     {
