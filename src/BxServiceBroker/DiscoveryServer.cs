@@ -1,4 +1,3 @@
-using BxServiceBroker;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -109,8 +108,7 @@ namespace BxServiceBroker
                 Byte[] receiveBytes = client.EndReceive(ar, ref endPoint);
                 client.BeginReceive(new AsyncCallback(ReceiveCallback), s);
                 
-                DiscoveryCommon.ServiceClientInfo cinfo = null;
-                cinfo = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(receiveBytes);
+                DiscoveryCommon.ServiceClientInfo cinfo = DiscoveryCommon.DeserializeObject<DiscoveryCommon.ServiceClientInfo>(receiveBytes);
                 Debug.WriteLine("Discovery ping from: {0}:{1}", cinfo.IPAddress, cinfo.Port);
                 SendServerPingBack(cinfo);
             }

@@ -1,4 +1,3 @@
-using BxServiceBroker;
 using System;
 using System.IO;
 using System.Net.Http;
@@ -32,8 +31,7 @@ namespace BxServiceBroker
         {
             using (var writer = new StreamWriter(stream))
             {
-                string s = (string)value;
-                writer.Write(s);
+                writer.Write((string)value);
             }
             stream.Close();
 

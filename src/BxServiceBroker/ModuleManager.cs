@@ -174,10 +174,9 @@ namespace BxServiceBroker
                 MethodInfo m = type.GetMethod("Initialize");
                 if (m != null)
                 {
-                    object retval = null;
                     object instance = Activator.CreateInstance(type);
                     object[] parameters = new object[] { container, BxServiceLib.Configuration.DatabaseEntry.FromList(bxServiceConfigurationManager.GetDatabasesForService(serviceEntry.ID)) };
-                    retval = m.Invoke(instance, parameters);
+                    m.Invoke(instance, parameters);
 
                     if( instance is IWebAPIModuleAccessChecker )
                     {
@@ -235,8 +234,7 @@ namespace BxServiceBroker
             {
                 lock (myRunningTasks)
                 {
-                    IList<BxServiceBroker.Admin.Data.ActionTaskInfo> l = new List<ActionTaskInfo>(myRunningTasks.ToArray());
-                    return l;
+                    return new List<ActionTaskInfo>(myRunningTasks.ToArray());
                 }
             }
         }
@@ -286,8 +284,7 @@ namespace BxServiceBroker
 
         public IList<BxServiceBroker.Admin.Data.RequestLogEntry> GetLogsReverseOrder(int limit)
         {
-            List<RequestLogEntry> l = myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().Take(limit).ToList();
-            return l;
+            return myRequestLogger.RequestLog.Select(item => item.CloneWithoutDetails()).Reverse().Take(limit).ToList();
         }
 
         public List<Admin.Data.RequestStatistics> GetPageStatitics()
